@@ -47,7 +47,7 @@ namespace BioLab.Biometrics.Mcc.Sdk
             {
                 throw new Exception(string.Format("The local similarity matrix must be {0} x {1}", nA, nB));
             }
-            return LocalSimilaritySort(localSimilarities, nA, nB);
+            return LocalSimilaritySort(localSimilarities);
         }
 
         #endregion
@@ -169,9 +169,10 @@ namespace BioLab.Biometrics.Mcc.Sdk
                             double phi = -Math.PI + (k + 0.5) * dd, sum = 0;
                             foreach (var t in minutiae.Where(t => !ReferenceEquals(t, m)))
                             {
-                                double distance = Distance(t.X, t.Y, px, py), angle = AngleDifference(phi, AngleDifference(m.Direction, t.Direction));
+                                double distance = Distance(t.X, t.Y, px, py);
                                 if (distance <= 3 * sigmaS)
                                 {
+                                    double angle = AngleDifference(phi, AngleDifference(m.Direction, t.Direction));
                                     sum += Math.Exp(-distance * distance / (2 * sigmaS * sigmaS)) * Math.Exp(-angle * angle / (2 * sigmaD * sigmaD));
                                 }
                             }
@@ -248,13 +249,13 @@ namespace BioLab.Biometrics.Mcc.Sdk
                     similarities[i, j] = 1 - a.Cylinders[i].Zip(b.Cylinders[j], (x, y) => x ^ y).Sum() / (double)a.Bits;
                 }
             }
-            return LocalSimilaritySort(similarities, a.Cylinders.Length, b.Cylinders.Length);
+            return LocalSimilaritySort(similarities);
         }
 
-        static double LocalSimilaritySort(double[,] similarities, int nA, int nB)
+        static double LocalSimilaritySort(double[,] similarities)
         {
             var p = Need(matchParameters, "match parameters");
-            double z = 1 / (1 + Math.Exp(-p["TauP"] * (Math.Min(nA, nB) - p["MuP"])));
+            double z = 1 / (1 + Math.Exp(-p["TauP"] * (Math.Min(similarities.GetLength(0), similarities.GetLength(1)) - p["MuP"])));
             int nP = (int)Math.Min(p["MinNP"] + Math.Round(z * (p["MaxNP"] - p["MinNP"])), similarities.Length);
             var best = similarities.Cast<double>().OrderByDescending(s => s).Take(nP).ToArray();
             return 1 - (best.Length == 0 ? 0 : best.Average());
