@@ -84,19 +84,19 @@ namespace MccMatcherUsingExternalLocalSimilarities
             var fileLines = File.ReadAllLines(filePath);
             
             //Create a double matrix to store the local similarities retrieved from the file
-            var numMinutiia1 = int.Parse(fileLines[0]);
-            var numMinutiia2 = int.Parse(fileLines[1]);
-            var localSimilarity = new double[numMinutiia1, numMinutiia2];
+            var numMinutiae1 = int.Parse(fileLines[0]);
+            var numMinutiae2 = int.Parse(fileLines[1]);
+            var localSimilarity = new double[numMinutiae1, numMinutiae2];
             var fileLinesOffset = 2;
-            for (var i = 0; i < numMinutiia1; i++)
+            for (var i = 0; i < numMinutiae1; i++)
             {
                 var splittedLine = fileLines[fileLinesOffset + i].Split(new [] { '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (splittedLine.Length != numMinutiia2)
+                if (splittedLine.Length != numMinutiae2)
                 {
                     throw new Exception("Local similarity file corrupted.");
                 }
 
-                for (var j = 0; j < numMinutiia2; j++)
+                for (var j = 0; j < numMinutiae2; j++)
                 {
                     localSimilarity[i, j] = double.Parse(splittedLine[j], CultureInfo.InvariantCulture);
                 }
