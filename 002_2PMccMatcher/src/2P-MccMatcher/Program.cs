@@ -24,7 +24,7 @@ namespace _2P_MccMatcher
             // [2PMccEnrollParametersFile], [KLTransformFile] and [ParameterC]
             String pathEnrollParametersFile = (args.Length == 7) ? args[4] : null;
             String pathTransform = (args.Length == 7) ? args[5] : null;
-            int param_c = (args.Length == 7) ? Int32.Parse(args[6]) : -1;
+            int parameterC = (args.Length == 7) ? Int32.Parse(args[6]) : -1;
 
             Boolean noErrors = true;
             Double match = -1;
@@ -32,9 +32,9 @@ namespace _2P_MccMatcher
             {
                 // if the [2PMccEnrollParametersFile], [KLTransformFile], [ParameterC] are specified
                 // then set the 2PMcc enroll parameters
-                if ((pathEnrollParametersFile != null) && (pathTransform != null) && (param_c != -1))
+                if ((pathEnrollParametersFile != null) && (pathTransform != null) && (parameterC != -1))
                 {
-                    MccSdk.Set2PMccEnrollParameters(pathEnrollParametersFile, pathTransform, param_c, true);
+                    MccSdk.Set2PMccEnrollParameters(pathEnrollParametersFile, pathTransform, parameterC, true);
                 }
 
                 // Set 2PMcc match parameters
