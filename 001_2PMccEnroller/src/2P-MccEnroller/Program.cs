@@ -29,15 +29,15 @@ namespace _2P_MccEnroller
             {
                 MccSdk.Set2PMccEnrollParameters(mccEnrollParametersFilename, klTransformFilename, parameterC, true);
 
-                object minutiaeTemplate = null;
+                object mccTemplate = null;
                 switch (Path.GetExtension(minutiaeTemplateFilename).ToLowerInvariant())
                 {
                     case ".ist":
-                        minutiaeTemplate = MccSdk.Create2PMccTemplateFromIsoTemplate(minutiaeTemplateFilename, secretKey);
+                        mccTemplate = MccSdk.Create2PMccTemplateFromIsoTemplate(minutiaeTemplateFilename, secretKey);
                         break;
 
                     case ".txt":
-                        minutiaeTemplate = MccSdk.Create2PMccTemplateFromTextTemplate(minutiaeTemplateFilename, secretKey);
+                        mccTemplate = MccSdk.Create2PMccTemplateFromTextTemplate(minutiaeTemplateFilename, secretKey);
                         break;
 
                     default:
@@ -47,11 +47,11 @@ namespace _2P_MccEnroller
                 switch (Path.GetExtension(mccTemplateFilename).ToLowerInvariant())
                 {
                     case ".2pmcc":
-                        MccSdk.Save2PMccTemplateToBinaryFile(minutiaeTemplate, mccTemplateFilename);
+                        MccSdk.Save2PMccTemplateToBinaryFile(mccTemplate, mccTemplateFilename);
                         break;
 
                     case ".txt":
-                        MccSdk.Save2PMccTemplateToTextFile(minutiaeTemplate, mccTemplateFilename);
+                        MccSdk.Save2PMccTemplateToTextFile(mccTemplate, mccTemplateFilename);
                         break;
 
                     default:

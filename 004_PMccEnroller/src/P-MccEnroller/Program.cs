@@ -33,14 +33,14 @@ namespace P_MccEnroller {
 
                 #region Extract protected template and save it to a file
 
-                object minutiaeTemplate = null;
+                object pmccTemplate = null;
                 switch (Path.GetExtension(minutiaeTemplateFile).ToLowerInvariant()) {
                     case ".ist":
-                        minutiaeTemplate = MccSdk.CreatePMccTemplateFromIsoTemplate(minutiaeTemplateFile);
+                        pmccTemplate = MccSdk.CreatePMccTemplateFromIsoTemplate(minutiaeTemplateFile);
                         break;
 
                     case ".txt":
-                        minutiaeTemplate = MccSdk.CreatePMccTemplateFromTextTemplate(minutiaeTemplateFile);
+                        pmccTemplate = MccSdk.CreatePMccTemplateFromTextTemplate(minutiaeTemplateFile);
                         break;
 
                     default:
@@ -49,11 +49,11 @@ namespace P_MccEnroller {
 
                 switch (Path.GetExtension(pmccTemplateFile).ToLowerInvariant()) {
                     case ".pmcc":
-                        MccSdk.SavePMccTemplateToBinaryFile(minutiaeTemplate, pmccTemplateFile);
+                        MccSdk.SavePMccTemplateToBinaryFile(pmccTemplate, pmccTemplateFile);
                         break;
 
                     case ".txt":
-                        MccSdk.SavePMccTemplateToTextFile(minutiaeTemplate, pmccTemplateFile);
+                        MccSdk.SavePMccTemplateToTextFile(pmccTemplate, pmccTemplateFile);
                         break;
 
                     default:
